@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace ZalleDor
+{
+    public static class LoTWUsers
+    {
+        public static bool CheckIfInList(string call)
+        {
+            return false;
+        }
+    }
+}
