@@ -314,6 +314,8 @@ namespace ZalleDor
             formNetworkDisplay.Hide();
             formNetworkDisplay.Opacity = 100;
             formNetworkDisplay.ShowInTaskbar = true;
+            formNetworkDisplay.Visible = true; // Mono shows it again when ShowInTaskbar changes
+            formNetworkDisplay.Visible = false;
 
             SubscribeNetworkBandAndChat(NBaC);
 
@@ -582,6 +584,7 @@ namespace ZalleDor
 
                 ClearLocalAllEntryTextBoxes();
                 txtEntryCall.Focus();
+                SpotAndJumpToNextDX(qso);
 
                 // Save in memory so it can be displayed on the main form immediately this won't be done if in network mode, we need to wait for the ADD transaction to completely
                 // return in the sync command so that the new ID for this record is carried over
