@@ -13,7 +13,7 @@ namespace ZalleDor
         public static int Port = 7300;
 
         // DX de SPOTTER: FREQ CALL COMMENT HHMMZ
-        private static readonly Regex Spot = new Regex(@"^DX de (\S+):\s+(\S+)\s+(\S+)\s*(.*?)\s*(\d{4})Z");
+        private static readonly Regex Spot = new Regex(@"DX de (\S+):\s+(\S+)\s+(\S+)\s*(.*?)\s*(\d{4})Z");
 
         private TcpClient client;
         private int spots;
