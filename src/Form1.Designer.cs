@@ -96,11 +96,11 @@ namespace ZalleDor
                 Controls["lbl" + band].Text = band + " m";
                 lists[i].Bounds = new Rectangle(12 + i * 315, 674, 300, 160);
                 lists[i].Sorted = true;
+                mnuBand.DropDownItems.Add(band, null, mnuBand_Click);
             }
 
             endToolStripMenuItem.Text = "&End";
             mnuBand.Text = "&Band";
-            foreach (var band in new[] { "160", "80", "40", "20", "15", "10" }) mnuBand.DropDownItems.Add(band, null, mnuBand_Click);
             mnuMode.Text = "&Mode";
             foreach (var mode in new[] { "CW", "SSB", "RTTY" }) mnuMode.DropDownItems.Add(mode, null, mnuMode_Click);
             var options = new[] { allowDuplicatesToolStripMenuItem, listPreviousContactsToolStripMenuItem,

@@ -38,9 +38,10 @@ namespace ZalleDor
             Directory.CreateDirectory(userPathSettings);
             userPathFile = Path.Combine(userPathSettings, "LogData.txt");
             var file = Path.Combine(userPathSettings, "Settings.txt");
+            var settings = Settings().ToList();
             foreach (var line in File.Exists(file) ? File.ReadAllLines(file) : new string[0])
             {
-                var setting = Settings().FirstOrDefault(f => line.StartsWith(SettingName(f)));
+                var setting = settings.FirstOrDefault(f => line.StartsWith(SettingName(f)));
                 try
                 {
                     if (setting != null)
