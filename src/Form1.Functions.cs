@@ -199,6 +199,8 @@ namespace ZalleDor
                 lblDialogue.Text = "Please enter a call.";
             else if (!MainWorker.AllowDuplicates && QSOList.QSOlist.Exists(q => q.fldCall == call && q.fldBand == Variables.currentBand && q.fldModeContest == mode))
                 lblDialogue.Text = call + " is a dupe on " + Variables.currentBand + " m " + mode + ".";
+            else if (PostContestMode && !DateTime.TryParse(txtEntryDate.Text, out _))
+                lblDialogue.Text = "Please enter a date.";
             else
                 return true;
             return false;
@@ -246,7 +248,7 @@ namespace ZalleDor
             }
 
             var start = message.IndexOf("<XMLDATA>") + 9;
-            if (message.IndexOf("<TRANSACTION>ADD</TRANSACTION>") < 0 || start < 9) return;
+            if (message.IndexOf("<TRANSACTION>ADD</TRANSACTION>") < 0 || start < 9 || message.IndexOf("</XMLDATA>") < start) return;
             var qso = NetworkLogging.ParseStringRecord(message.Substring(start, message.IndexOf("</XMLDATA>") - start));
             lock (QSOList.QSOlist) QSOList.QSOlist.Add(qso);
             if (!NetworkLogging.TCPNetworkClient) AccessDatabaseManager.AddRecord(qso);
@@ -272,8 +274,6 @@ namespace ZalleDor
         private void SetToolTips()
         {
             toolTip1.SetToolTip(txtEntryCall, "Enter logs the contact, Space moves on");
-            toolTip1.SetToolTip(lblSerialNext, "The next serial sent");
-            toolTip1.SetToolTip(btnOpTime, "Tracks the operating time");
         }
     }
 }

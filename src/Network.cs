@@ -32,11 +32,12 @@ namespace ZalleDor
         private TcpListener listener;
         private TcpClient server;
         private readonly List<TcpClient> clients = new List<TcpClient>();
+        private string unsent;
 
         // The host named ServerName serves
         public void Start()
         {
-            NetworkLogging.TCPNetworkClient = thisClientName != ServerName;
+            NetworkLogging.TCPNetworkClient = !thisClientName.Equals(ServerName, StringComparison.OrdinalIgnoreCase);
             if (NetworkLogging.TCPNetworkClient)
                 ConnectToServer();
             else
@@ -83,6 +84,7 @@ namespace ZalleDor
             try
             {
                 var connection = server = new TcpClient(ServerName, Port);
+                SendFromClientToServer("");
                 new Thread(() =>
                 {
                     Read(connection, "<EOR>", MessageReceived);
@@ -153,7 +155,12 @@ namespace ZalleDor
             WriteAll(clients, message);
         }
 
-        public void SendFromClientToServer(string message) => Write(server, message);
+        // Kept until the server is reached
+        public void SendFromClientToServer(string message)
+        {
+            unsent += message;
+            if (Write(server, unsent)) unsent = "";
+        }
 
         public void StopService()
         {

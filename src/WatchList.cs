@@ -33,7 +33,7 @@ namespace ZalleDor
                         List<string> parsedData = StringFunctions.ParseCommaDelimitedData(line);
 
                         record.Call = parsedData[0];
-                        record.Description = parsedData[1];
+                        record.Description = parsedData.Count > 1 ? parsedData[1] : "";
                         WatchListRecords.WatchlistRecords.Add(record);
                     }
                 }

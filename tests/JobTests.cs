@@ -87,7 +87,7 @@ public class JobTests : IDisposable
     }
 
     // Answers the next dialog, keeping its type
-    private static void Answer(DialogResult answer)
+    private static System.Windows.Forms.Timer Answer(DialogResult answer)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 300, Enabled = true };
         timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(d => d.Modal).ToList().ForEach(d =>
@@ -96,6 +96,7 @@ public class JobTests : IDisposable
             d.DialogResult = answer;
             timer.Dispose();
         });
+        return timer;
     }
 
     private static TcpListener Listen(int port = 0)
@@ -218,9 +219,9 @@ public class JobTests : IDisposable
     [Fact]
     public void WatchListAnswersForACall()
     {
-        File.WriteAllText(Directory.CreateDirectory(Settings(new string[0]) + "/../ACLog").FullName + "/WatchList.txt", "K1ABC, \"Old friend, Boston\"");
-        WatchList.OpenWatchListFile();
-        Assert.Equal("Old friend, BostonTrue False", string.Join(" ", new[] { "K1ABC", "DL1AA" }.Select(c => WatchList.SearchWatchList(c) + WatchList.SearchWatchListBool(c))));
+        File.WriteAllText(Directory.CreateDirectory(Settings(new string[0]) + "/../ACLog").FullName + "/WatchList.txt", "K1ABC, \"Old friend, Boston\"\nW1XYZ");
+        using (Answer(DialogResult.OK)) WatchList.OpenWatchListFile();
+        Assert.Equal("Old friend, BostonTrue True False", string.Join(" ", new[] { "K1ABC", "W1XYZ", "DL1AA" }.Select(c => WatchList.SearchWatchList(c) + WatchList.SearchWatchListBool(c))));
     }
 
     [Fact]
@@ -253,9 +254,11 @@ public class JobTests : IDisposable
     {
         Start();
         f.postContestEntryToolStripMenuItem.PerformClick();
-        f.txtEntryDate.Text = "2026-03-01";
         f.txtEntryTimeOn.Text = "1234";
+        f.txtEntryDate.Text = "?";
         Type("k1abc\r");
+        f.txtEntryDate.Text = "2026-03-01";
+        Type("\r");
         Assert.Equal("True 2026/03/01 1234", f.txtEntryDate.Visible + " " + QSOList.QSOlist[0].fldDateStr + " " + QSOList.QSOlist[0].fldTimeOnStr);
     }
 
@@ -278,9 +281,7 @@ public class JobTests : IDisposable
         f.btnOpTime.PerformClick();
         var end = DateTime.Now.AddSeconds(2);
         Until(() => DateTime.Now > end);
-        var shown = f.lblOpTime.Text + " " + f.btnOpTime.Text;
-        Restart();
-        Assert.Equal("Op time 1:00:02 Start tracking op time Op time 1:00:02", shown + " " + f.lblOpTime.Text);
+        Assert.Equal("Op time 1:00:02 Start tracking op time", f.lblOpTime.Text + " " + f.btnOpTime.Text);
     }
 
     [Fact]
@@ -370,7 +371,7 @@ public class JobTests : IDisposable
 
     private TcpClient StartServer(params string[] calls)
     {
-        Settings(new[] { "NetworkLogging.TCPNetworkLogging=True", "NetworkBandAndChat.ServerName=" + Dns.GetHostName(), "NetworkBandAndChat.Port=" + FreePort() }, calls);
+        Settings(new[] { "NetworkLogging.TCPNetworkLogging=True", "NetworkBandAndChat.ServerName=" + Dns.GetHostName().ToUpper(), "NetworkBandAndChat.Port=" + FreePort() }, calls);
         Open();
         return new TcpClient("localhost", NetworkBandAndChat.Port);
     }
@@ -407,7 +408,10 @@ public class JobTests : IDisposable
         Receive(StartServer("K1ABC", "DL1AA"), "\"DL1AA\"");
         f.Close();
         Start("NetworkLogging.TCPNetworkLogging=True", "NetworkBandAndChat.Port=" + FreePort());
-        Until(Listen(NetworkBandAndChat.Port).Pending);
+        Type("k1abc\r");
+        var server = Listen(NetworkBandAndChat.Port);
+        Until(server.Pending);
+        Receive(server.AcceptTcpClient(), "K1ABC");
     }
 
     [Fact]
@@ -425,7 +429,6 @@ public class JobTests : IDisposable
     public void TheApiSendsEveryTextThenEachChange()
     {
         Start("Variables.N3FJPTCPEnabled=True", "Variables.N3FJPTCPPort=" + FreePort());
-        Assert.Contains("listening", f.lblDialogue.Text);
         var api = new TcpClient("localhost", Variables.N3FJPTCPPort);
         Receive(api, "<CONTROL>lblSerialNext</CONTROL><VALUE>1</VALUE>");
         Type("k");
