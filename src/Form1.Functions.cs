@@ -248,8 +248,9 @@ namespace ZalleDor
             }
 
             var start = message.IndexOf("<XMLDATA>") + 9;
-            if (message.IndexOf("<TRANSACTION>ADD</TRANSACTION>") < 0 || start < 9 || message.IndexOf("</XMLDATA>") < start) return;
-            var qso = NetworkLogging.ParseStringRecord(message.Substring(start, message.IndexOf("</XMLDATA>") - start));
+            var end = message.IndexOf("</XMLDATA>");
+            if (message.IndexOf("<TRANSACTION>ADD</TRANSACTION>") < 0 || start < 9 || end < start) return;
+            var qso = NetworkLogging.ParseStringRecord(message.Substring(start, end - start));
             lock (QSOList.QSOlist) QSOList.QSOlist.Add(qso);
             if (!NetworkLogging.TCPNetworkClient) AccessDatabaseManager.AddRecord(qso);
             ListCallsAPI();
