@@ -65,7 +65,7 @@ namespace ZalleDor
             {
                 var shown = EntryBoxesShown[i];
                 var name = "lbl" + shown.Name.Substring(3);
-                var caption = (Label)Controls[name] ?? new Label { Name = name };
+                var caption = Controls[name] ?? new Label { Name = name };
                 caption.Bounds = new Rectangle(12 + i % 11 * 170, 64 + i / 11 * 50, 160, 20);
                 shown.Bounds = new Rectangle(12 + i % 11 * 170, 84 + i / 11 * 50, 160, 24);
                 shown.TabIndex = i;

@@ -392,9 +392,8 @@ namespace ZalleDor
                 if ((c is TextBox || c is ComboBox || c.Name == "lblDialogue" || c.Name == "lblSerialNext") &&
                     (c.Name.Substring(0, 8) == "txtEntry" || c.Name == "lblDialogue" || c.Name == "lblSerialNext"))
                 {
-                    var c1 = c;
-                    ControlSets.Add(c1);
-                    c1.TextChanged += N3FJPTCPControlChange;
+                    ControlSets.Add(c);
+                    c.TextChanged += N3FJPTCPControlChange;
                 }
 
                 if (c.Name == "lblBand" || c.Name == "lblMode") c.TextChanged += N3FJPTCPControlChange;
@@ -767,11 +766,10 @@ namespace ZalleDor
             if (e.KeyChar > 0x2f && e.KeyChar < 0x3a && txtEntryCall.TextLength > 2 &&
                 txtEntryCall.Text.IndexOf("/") == -1)
             {
-                var i = 0;
                 var j = -1;
                 for (var k = txtEntryCall.TextLength - 2; k > 0; k--)
                 {
-                    if (int.TryParse(txtEntryCall.Text.Substring(k, 1), out i))
+                    if (int.TryParse(txtEntryCall.Text.Substring(k, 1), out _))
                     {
                         j = k;
                         break;
