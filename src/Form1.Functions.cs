@@ -148,7 +148,7 @@ namespace ZalleDor
             for (var i = 0; i < captions.Length; i++) Controls["lbl" + EntryBoxesShown[i].Name.Substring(3)].Text = captions[i];
         }
 
-        private void PopulaterMasterSectionList() => SectionLists = Controls.OfType<ListBox>().ToDictionary(l => l.Name.Substring(16));
+        private void PopulateMasterSectionList() => SectionLists = Controls.OfType<ListBox>().ToDictionary(l => l.Name.Substring(16));
 
         private void UpdateMultiplierListsSingle(VariablesQSORecord qso)
         {

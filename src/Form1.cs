@@ -298,7 +298,7 @@ namespace ZalleDor
                                           Constants.ProgramVersion;
             AssignLabelsAndEventsOnLoad();
 
-            PopulaterMasterSectionList();
+            PopulateMasterSectionList();
             SetToolTips();
 
             SubscribeRigInterface(RFI);
