@@ -21,7 +21,7 @@ namespace ZalleDor
             txtEntrySection, txtEntrySPC, txtEntrySpcNum, txtEntryState, txtEntry1010, txtEntryTimeOff, txtEntryBand;
 
         internal Label lblEntryCall, lblDialogue, lblSmallDialogue, lblBand, lblMode, lblTimeUTC, lblSerialNext, lblScore,
-            lblScorePoints, label10, label11, label12, lblOpTime, lbl160, lbl80, lbl40, lbl20, lbl15, lbl10, labelSectionBottom;
+            lblScorePoints, lblQSOs, lblPoints, lblMults, lblOpTime, lbl160, lbl80, lbl40, lbl20, lbl15, lbl10, labelSectionBottom;
         internal ListBox lstCountryWorked160, lstCountryWorked80, lstCountryWorked40, lstCountryWorked20,
             lstCountryWorked15, lstCountryWorked10;
         internal ListView listView1, lvDXSpot;
@@ -76,8 +76,8 @@ namespace ZalleDor
             // Name, left, top, width, height
             foreach (var place in ("lblBand 12 32 100 24,lblMode 120 32 100 24,lblTimeUTC 230 32 100 24,lblSerialNext 340 32 100 24," +
                 "btnOpTime 700 30 200 28,lblOpTime 910 32 200 24,lblDialogue 12 180 1880 24,lblSmallDialogue 12 206 1880 20," +
-                "lblScore 12 230 80 24,lblScorePoints 100 230 180 24,label10 300 230 180 24,label11 500 230 180 24," +
-                "label12 700 230 180 24,listView1 12 260 1880 380,labelSectionBottom 12 840 1880 2,lvDXSpot 12 850 1880 150").Split(','))
+                "lblScore 12 230 80 24,lblScorePoints 100 230 180 24,lblQSOs 300 230 180 24,lblPoints 500 230 180 24," +
+                "lblMults 700 230 180 24,listView1 12 260 1880 380,labelSectionBottom 12 840 1880 2,lvDXSpot 12 850 1880 150").Split(','))
             {
                 var p = place.Split(' ').Skip(1).Select(int.Parse).ToArray();
                 Controls[place.Split(' ')[0]].Bounds = new Rectangle(p[0], p[1], p[2], p[3]);

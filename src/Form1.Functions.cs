@@ -179,15 +179,15 @@ namespace ZalleDor
         private void UpdateScoreLabels()
         {
             var mults = SectionLists.Values.Sum(l => l.Items.Count);
-            label10.Text = "QSOs: " + MainWorker.TotalQSOs;
-            label11.Text = "Points: " + MainWorker.TotalPoints;
-            label12.Text = "Mults: " + mults;
+            lblQSOs.Text = "QSOs: " + MainWorker.TotalQSOs;
+            lblPoints.Text = "Points: " + MainWorker.TotalPoints;
+            lblMults.Text = "Mults: " + mults;
             lblScorePoints.Text = (MainWorker.TotalPoints * mults).ToString();
             lblSerialNext.Text = (QSOList.QSOlist.Count + 1).ToString();
-            WebContestStatusUploader.LabelScore1 = label10.Text;
+            WebContestStatusUploader.LabelScore1 = lblQSOs.Text;
             WebContestStatusUploader.LabelScore2 = lblScorePoints.Text;
-            WebContestStatusUploader.LabelScore3 = label11.Text;
-            WebContestStatusUploader.LabelScore4 = label12.Text;
+            WebContestStatusUploader.LabelScore3 = lblPoints.Text;
+            WebContestStatusUploader.LabelScore4 = lblMults.Text;
             WebContestStatusUploader.Upload();
         }
 

@@ -283,9 +283,9 @@ namespace ZalleDor
             // Assure that we are visible. Sometimes OnStart or a subprocess will fade out the form.
             Visible = true;
 
-            if (label10.Visible) WebContestStatusUploader.LabelScore1 = label10.Text;
-            if (label11.Visible) WebContestStatusUploader.LabelScore3 = label11.Text;
-            if (label12.Visible) WebContestStatusUploader.LabelScore4 = label12.Text;
+            if (lblQSOs.Visible) WebContestStatusUploader.LabelScore1 = lblQSOs.Text;
+            if (lblPoints.Visible) WebContestStatusUploader.LabelScore3 = lblPoints.Text;
+            if (lblMults.Visible) WebContestStatusUploader.LabelScore4 = lblMults.Text;
             if (lblScorePoints.Visible) WebContestStatusUploader.LabelScore2 = lblScorePoints.Text;
         }
 

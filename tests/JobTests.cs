@@ -134,7 +134,7 @@ public class JobTests : IDisposable
     private static void Send(TcpClient peer, string text) => peer.GetStream().Write(Encoding.UTF8.GetBytes(text), 0, Encoding.UTF8.GetByteCount(text));
 
     private string Show() => string.Join(" ", f.listView1.Items.Cast<ListViewItem>().Select(i => i.SubItems[4].Text)) + " " + f.lstCountryWorked20.Items.Count +
-        " " + f.label10.Text + " " + f.label11.Text + " " + f.label12.Text + " " + f.lblScorePoints.Text + " " + f.lblSerialNext.Text;
+        " " + f.lblQSOs.Text + " " + f.lblPoints.Text + " " + f.lblMults.Text + " " + f.lblScorePoints.Text + " " + f.lblSerialNext.Text;
 
     [Fact]
     public void StartListsTheSavedLogNewestFirst()
